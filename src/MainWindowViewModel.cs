@@ -104,7 +104,8 @@ namespace JalriVex
         public int PlaybackDevice { get; set; }
 
         /// <summary>
-        /// Volume is held by the core, not in this class.
+        /// Volume is held by the core, not in this class. Raises change notification so a volume
+        /// restored from settings shows in the view.
         /// </summary>
         public float Volume
         {
@@ -115,6 +116,8 @@ namespace JalriVex
             set
             {
                 Core.SetVolume(value);
+
+                RaisePropertyChanged(nameof(Volume));
             }
         }
 
@@ -1152,10 +1155,13 @@ namespace JalriVex
                 Window.EditExpander.IsExpanded = Settings.EditExpanderExpanded;
                 Window.IOExpander.IsExpanded = Settings.IOExpanderExpanded;
 
-                // The index is applied to PlaybackDevice only, not sent to the core here.
-                if (Settings.DeviceName == DeviceList[Settings.DeviceIndex])
+                // The index is sent to the core as PlaybackDeviceSelect does, and only while that
+                // position still exists: the saved device may have been unplugged.
+                if (Settings.DeviceIndex < DeviceList.Count && Settings.DeviceName == DeviceList[Settings.DeviceIndex])
                 {
                     PlaybackDevice = Settings.DeviceIndex;
+                    Core.SetPlaybackDevice(PlaybackDevice);
+                    RaisePropertyChanged(nameof(PlaybackDevice));
                 }
             }
         }
