@@ -85,7 +85,8 @@ namespace JalriVex
         public Dictionary<DelimiterEnum, string> DelimiterDictionary { get; } = new Dictionary<DelimiterEnum, string>() {
             { DelimiterEnum.None, "なし" },
             { DelimiterEnum.Space, "スペース" },
-            { DelimiterEnum.Comma, "カンマ" }
+            { DelimiterEnum.Comma, "カンマ" },
+            { DelimiterEnum.CommaSpace, "カンマ+スペース" }
         };
 
         public MainWindowViewModel()
@@ -702,8 +703,9 @@ namespace JalriVex
             foreach(List<double> innerList in DummyList)
             {
                 List<string> DummyArray = new List<string>();
-                // GBMC packs two samples into one "$" token, one hex digit each. It reads index i
-                // + 1, so it expects an even number of samples.
+                // GBMC packs two samples into one "$" token, one hex digit each. An entry of odd
+                // length, which a multi-line import can store, ends in a one-digit token, which
+                // StringToIntList reads back as one sample.
                 if (OutputFormat == OutputFormatEnum.GBMC)
                 {
                     for (var i = 0; i < innerList.Count; i += 2)
@@ -712,8 +714,8 @@ namespace JalriVex
                         // rounding: with BitDepth 16, 1.0 gives 15 ("f") and 0.5 gives 7.5, which
                         // rounds to 8.
                         var value1 = (int)Math.Round(innerList[i] * (BitDepth - 1));
-                        var value2 = (int)Math.Round(innerList[i + 1] * (BitDepth - 1));
-                        DummyArray.Add("$" + value1.ToString("x") + value2.ToString("x"));
+                        var value2 = i + 1 < innerList.Count ? ((int)Math.Round(innerList[i + 1] * (BitDepth - 1))).ToString("x") : "";
+                        DummyArray.Add("$" + value1.ToString("x") + value2);
                     }
                 }
                 else
@@ -1123,7 +1125,9 @@ namespace JalriVex
                 Settings.DeviceIndex = PlaybackDevice;
                 // The name is saved next to the index so a later restore can check that the index
                 // still points to the same device.
-                Settings.DeviceName = DeviceList[PlaybackDevice];
+                // The list is empty when no output device was found at the start, e.g. the only
+                // one was unplugged since the last run.
+                Settings.DeviceName = PlaybackDevice < DeviceList.Count ? DeviceList[PlaybackDevice] : "";
 
                 Settings.SampleRate = SampleRate;
 
@@ -1208,8 +1212,8 @@ namespace JalriVex
 
         /// <summary>
         /// Clicking an unselected entry loads it into the sliders. Clicking the selected one does
-        /// nothing, so slider edits are not overwritten. It reads WaveFormSize values, so the entry
-        /// must be at least that long.
+        /// nothing, so slider edits are not overwritten. An imported entry may be shorter than
+        /// WaveFormSize; sliders beyond its length keep their values, as in InputText.
         /// </summary>
         public void ListBoxPreviewMouseDownToSelectHandler(object sender, MouseButtonEventArgs e)
         {
@@ -1219,7 +1223,7 @@ namespace JalriVex
                 return;
             }
             List<double> WaveFormData = (List<double>)item.DataContext;
-            for (var i = 0; i < WaveFormSize; ++i)
+            for (var i = 0; i < Math.Min(WaveFormSize, WaveFormData.Count); ++i)
             {
                 SliderCollection[i].Value = WaveFormData[i];
             }
