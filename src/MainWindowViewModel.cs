@@ -826,15 +826,13 @@ namespace JalriVex
             List<int> DummyArray = new List<int>();
             foreach (var inputStr in DummyStrings)
             {
-                var Str = inputStr;
                 // When BitDepth is 16 or less, every hex digit after "$" becomes its own sample.
                 // This reads GBMC "$xy" tokens back as two samples.
-                if (Str.StartsWith('$'))
+                if (inputStr.StartsWith('$'))
                 {
-                    if (Str.Length >= 2 && BitDepth <= 16)
+                    if (inputStr.Length >= 2 && BitDepth <= 16)
                     {
-                        var arrayList = Str.Remove(0, 1).ToCharArray();
-                        foreach (var c in arrayList)
+                        foreach (var c in inputStr.Remove(0, 1))
                         {
                             if (int.TryParse(c.ToString(), System.Globalization.NumberStyles.HexNumber, null, out var value))
                             {
@@ -846,15 +844,15 @@ namespace JalriVex
                     {
                         // A bare "$" or depths above 16 parse everything after "$" as one hex
                         // number.
-                        if (int.TryParse(Str.Remove(0, 1), System.Globalization.NumberStyles.HexNumber, null, out var value))
+                        if (int.TryParse(inputStr.Remove(0, 1), System.Globalization.NumberStyles.HexNumber, null, out var value))
                         {
                             DummyArray.Add(value);
                         }
                     }
                 }
-                else if (Str.StartsWith("0x"))
+                else if (inputStr.StartsWith("0x"))
                 {
-                    if (int.TryParse(Str.Remove(0, 2), System.Globalization.NumberStyles.HexNumber, null, out var value))
+                    if (int.TryParse(inputStr.Remove(0, 2), System.Globalization.NumberStyles.HexNumber, null, out var value))
                     {
                         DummyArray.Add(value);
                     }
@@ -863,7 +861,7 @@ namespace JalriVex
                 {
                     // Tokens without a prefix are read as decimal. Tokens that do not parse are
                     // skipped, so the result can be shorter than the input.
-                    if (int.TryParse(Str, out var value))
+                    if (int.TryParse(inputStr, out var value))
                     {
                         DummyArray.Add(value);
                     }
