@@ -723,7 +723,7 @@ namespace JalriVex
                     foreach (double value in innerList)
                     {
                         string resultStr;
-                        var value2 = (int)Math.Round(value * (BitDepth - 1));
+                        var level = (int)Math.Round(value * (BitDepth - 1));
                         // Up to 16 levels each value fits in one hex digit, so no padding is
                         // added. Above that, values are padded to two digits.
                         if (BitDepth <= 16)
@@ -731,16 +731,16 @@ namespace JalriVex
                             switch (OutputFormat)
                             {
                                 case OutputFormatEnum.Decimal:
-                                    resultStr = value2.ToString("d");
+                                    resultStr = level.ToString("d");
                                     break;
                                 case OutputFormatEnum.HexDoller:
-                                    resultStr = "$" + value2.ToString("x");
+                                    resultStr = "$" + level.ToString("x");
                                     break;
                                 case OutputFormatEnum.Hex0x:
-                                    resultStr = "0x" + value2.ToString("x");
+                                    resultStr = "0x" + level.ToString("x");
                                     break;
                                 default:
-                                    resultStr = value2.ToString("x");
+                                    resultStr = level.ToString("x");
                                     break;
                             }
                         }
@@ -749,16 +749,16 @@ namespace JalriVex
                             switch (OutputFormat)
                             {
                                 case OutputFormatEnum.Decimal:
-                                    resultStr = value2.ToString("d2");
+                                    resultStr = level.ToString("d2");
                                     break;
                                 case OutputFormatEnum.HexDoller:
-                                    resultStr = "$" + value2.ToString("x2");
+                                    resultStr = "$" + level.ToString("x2");
                                     break;
                                 case OutputFormatEnum.Hex0x:
-                                    resultStr = "0x" + value2.ToString("x2");
+                                    resultStr = "0x" + level.ToString("x2");
                                     break;
                                 default:
-                                    resultStr = value2.ToString("x2");
+                                    resultStr = level.ToString("x2");
                                     break;
                             }
                         }
@@ -767,26 +767,26 @@ namespace JalriVex
                 }
                 // The chosen delimiter joins the tokens within a line; lines are always separated
                 // by AppendLine.
-                string resultStr1;
+                string lineStr;
                 switch (Delimiter)
                 {
                     case DelimiterEnum.None:
-                        resultStr1 = string.Join("", DummyArray);
+                        lineStr = string.Join("", DummyArray);
                         break;
                     case DelimiterEnum.Space:
-                        resultStr1 = string.Join(" ", DummyArray);
+                        lineStr = string.Join(" ", DummyArray);
                         break;
                     case DelimiterEnum.Comma:
-                        resultStr1 = string.Join(",", DummyArray);
+                        lineStr = string.Join(",", DummyArray);
                         break;
                     case DelimiterEnum.CommaSpace:
-                        resultStr1 = string.Join(", ", DummyArray);
+                        lineStr = string.Join(", ", DummyArray);
                         break;
                     default:
-                        resultStr1 = string.Join(",", DummyArray);
+                        lineStr = string.Join(",", DummyArray);
                         break;
                 }
-                OutputStringBuilder.AppendLine(resultStr1);
+                OutputStringBuilder.AppendLine(lineStr);
             }
 
             return OutputStringBuilder.ToString();
